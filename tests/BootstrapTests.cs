@@ -164,8 +164,9 @@ public sealed class BootstrapTests : IDisposable
         string noJre = Path.Combine(_dir, "client-without-jre");
         Directory.CreateDirectory(noJre);
         File.Copy(Path.Combine(Client, "BBTClient.exe"), Path.Combine(noJre, "BBTClient.exe"));
-        Assert.Equal(0, Run(Packed(client: noJre), "--clear-cache"));
-        Assert.Equal(6, Run(Packed(client: noJre), ""));
+        string exe = Packed(client: noJre);
+        Assert.Equal(0, Run(exe, "--clear-cache"));
+        Assert.Equal(6, Run(exe, ""));
         // The missing JRE stops Launch before it requests a start.
         Assert.Single(Log.Split('\n'), l => l.Contains("CLIENT_LAUNCH_REQUEST"));
     }
