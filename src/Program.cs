@@ -290,7 +290,9 @@ namespace JALVILOR.BBTClient.ProtectedBootstrap
                     string rel = n.Substring(root.Length);
                     // The entry equal to the prefix itself leaves nothing relative and is skipped.
                     if (string.IsNullOrEmpty(rel)) continue;
-                    string clean = CleanRelative(rel);
+                    // A directory entry drops its one trailing slash first, since CleanRelative
+                    // refuses the empty segment it would leave.
+                    string clean = CleanRelative(n.EndsWith("/") ? rel.Substring(0, rel.Length - 1) : rel);
                     // For archives made on Unix, the top four bits of the external attributes hold
                     // the file type, and 0xA marks a symbolic link.
                     if ((e.ExternalAttributes & unchecked((int)0xF0000000)) == unchecked((int)0xA0000000)) throw new InvalidDataException("symlink entry rejected");

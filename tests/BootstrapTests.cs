@@ -70,6 +70,18 @@ public sealed class BootstrapTests : IDisposable
         Assert.Contains("CACHE_EXTRACTED_AND_VERIFIED", Log);
     }
 
+    [Fact]
+    public void HeadlessSelfTest_AcceptsDirectoryEntries()
+    {
+        // Common zip tools write an entry for each folder, as here for an empty one.
+        var ms = new MemoryStream();
+        ms.Write(Packer.Zip(Client));
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Update, true)) { zip.CreateEntry("client/BBT Client Engine/"); zip.CreateEntry("client/logs/"); }
+        Assert.Equal(0, Run(Packed(ms.ToArray()), "--headless-self-test"));
+        AssertCacheHoldsClient();
+        Assert.True(Directory.Exists(Path.Combine(Slot, "logs")));
+    }
+
     [Theory]
     [InlineData("--no-launch")]
     [InlineData("--self-test")]
