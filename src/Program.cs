@@ -23,7 +23,7 @@ namespace JALVILOR.BBTClient.ProtectedBootstrap
 {
     internal static class Program
     {
-        [System.STAThread]
+        [STAThread]
         private static int Main(string[] args)
         {
             // Switches match whole arguments without regard to case, so "--VERIFY-ONLY" counts but
@@ -52,15 +52,15 @@ namespace JALVILOR.BBTClient.ProtectedBootstrap
                 {
                     if (!createdNew)
                     {
-                        bool primaryStillPreparing = false;
+                        bool acquired = false;
                         // A true result means this process now owns the mutex, because the other
                         // holder released it within 12 seconds. An abandoned mutex also passes
                         // ownership to this process, so both cases continue.
-                        try { primaryStillPreparing = primaryMutex.WaitOne(TimeSpan.FromSeconds(12)); }
-                        catch (AbandonedMutexException) { primaryStillPreparing = true; }
+                        try { acquired = primaryMutex.WaitOne(TimeSpan.FromSeconds(12)); }
+                        catch (AbandonedMutexException) { acquired = true; }
                         // On timeout another bootstrap still holds the slot, and this one exits
                         // with 0 rather than reporting an error.
-                        if (!primaryStillPreparing)
+                        if (!acquired)
                         {
                             runtime.Log.Write("SECOND_INSTANCE_EXIT_CLEAN reason=primary_bootstrap_running");
                             return 0;
