@@ -72,7 +72,7 @@ namespace JALVILOR.BBTClient.ProtectedBootstrap
             long fileLength = new FileInfo(path).Length;
             if (fileLength < Size) throw new InvalidDataException("footer missing");
             byte[] b = ReadRange(path, fileLength - Size, Size);
-            if (!b.Skip(Size - 8).SequenceEqual(Magic)) throw new InvalidDataException("footer missing");
+            if (!b.Skip(Size - Magic.Length).SequenceEqual(Magic)) throw new InvalidDataException("footer missing");
             var f = new Footer { ManifestOffset = BitConverter.ToInt64(b, 0), ManifestLength = BitConverter.ToInt64(b, 8), ManifestSha = b.Skip(16).Take(32).ToArray(), PayloadOffset = BitConverter.ToInt64(b, 48), PayloadLength = BitConverter.ToInt64(b, 56), PayloadSha = b.Skip(64).Take(32).ToArray() };
             foreach (var r in new[] { new[] { f.ManifestOffset, f.ManifestLength }, new[] { f.PayloadOffset, f.PayloadLength } })
                 if (r[0] < 0 || r[1] < 0 || r[1] > int.MaxValue || r[0] > fileLength - Size - r[1]) throw new InvalidDataException("footer range invalid");
